@@ -374,18 +374,17 @@ namespace demo_capture
 
                 System.Console.WriteLine("begin capture picture" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
 
+                // The flag is cleared through the field because assigning false through the
+                // property throws. It is cleared before Capture(), so an image handler that
+                // finishes quickly is not missed; a throw sets it back in the catch.
+                _nailok = false;
+
                 _device.Capture();
 
                 Console.WriteLine("begin wait one " + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
 
                 DateTime begint = DateTime.Now;
                 TimeSpan usedt = DateTime.Now.Subtract(begint);
-
-                // The flag is cleared through the field because assigning false through the
-                // property throws. It must be cleared after Capture() returns, so an image handler
-                // that already finished before this line would be missed and the wait would run to
-                // its timeout.
-                _nailok = false;
 
                 // Busy-waits in 1 ms steps for the image handler to set nailok, and gives up after
                 // about 5 seconds so a lost image cannot block the caller forever.
@@ -665,7 +664,7 @@ namespace demo_capture
                 // Cropping is skipped only when the width and the height both match the full
                 // frame. A rectangle that matches in just one dimension still goes through the
                 // crop branch.
-                if ((cutPos.Width != img.Width) && (cutPos.Height != img.Height))
+                if ((cutPos.Width != img.Width) || (cutPos.Height != img.Height))
                 {
                     System.Console.WriteLine("begin cut.....");
                     System.Console.WriteLine("auto cut:" + autoCut);
