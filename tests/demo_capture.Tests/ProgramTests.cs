@@ -30,6 +30,20 @@ namespace demo_capture.Tests
         }
 
         [Fact]
+        public void Capture_FailureAnswersNailfailAndRestartsTheCamera()
+        {
+            using (RunningProgram program = new RunningProgram())
+            {
+                program.Send("no-folder.jpg");
+                program.WaitFor("nailfail");
+                program.WaitFor("filefail");
+                program.Send("typename:test");
+                program.WaitFor("begin capture", 2);
+                program.WaitFor("typenameok");
+            }
+        }
+
+        [Fact]
         public void Crop_KeepsTheRectangleUntilStopCut()
         {
             using (RunningProgram program = new RunningProgram())
