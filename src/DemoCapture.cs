@@ -326,9 +326,9 @@ namespace demo_capture
         }
 
         /// <summary>
-        /// Turns live view on, starts autofocus, and polls every 100 ms until AfDrive reports 16.
-        /// It then writes 1 and always turns live view off again, even if focusing fails. The
-        /// polling has no timeout.
+        /// Turns live view on, starts autofocus, and polls every 100 ms until AfDrive reports 16,
+        /// for about 5 seconds at most. It then writes 1 and always turns live view off again,
+        /// even if focusing fails.
         /// </summary>
         void liveViewFocus()
         {
@@ -341,7 +341,8 @@ namespace demo_capture
                 _device.Set(eNkMAIDCapability.kNkMAIDCapability_AfDrive, 0u);
                 uint focusState = (uint)_device.Get(eNkMAIDCapability.kNkMAIDCapability_AfDrive);
                 System.Console.WriteLine("focus result:" + focusState);
-                while (focusState != 16u)
+                int polls = 0;
+                while (focusState != 16u && polls++ < 50)
                 {
                     Thread.Sleep(100);
                     focusState = (uint)_device.Get(eNkMAIDCapability.kNkMAIDCapability_AfDrive);

@@ -166,9 +166,10 @@ namespace demo_capture
                 demo._device.Set(eNkMAIDCapability.kNkMAIDCapability_Focusresult, 0u);
                 UInt32 result= (UInt32) demo._device.Get(eNkMAIDCapability.kNkMAIDCapability_Focusresult);
                 Console.WriteLine("focus result:"+ result);
-                // Polls every 100 ms with no upper bound. It leaves only when the camera reports
-                // 16, and a Get that throws ends up in the catch below.
-                while (result != 16)
+                // Polls every 100 ms, for about 5 seconds at most. It leaves when the camera reports
+                // 16 or the time is up, and a Get that throws ends up in the catch below.
+                int polls = 0;
+                while (result != 16 && polls++ < 50)
                 {
                     Thread.Sleep(100);
                     result = (UInt32)demo._device.Get(eNkMAIDCapability.kNkMAIDCapability_Focusresult);

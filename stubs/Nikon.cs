@@ -2,7 +2,8 @@
 // Windows drivers (Type0006.md3, Type0014.md3, Type0022.md3) that these machines lack. It only
 // lets the program run: the camera is attached to the module named by the environment variable
 // NIKON_CAMERA_MODULE (Type0006.md3 when unset), settings are stored as they are set, and a capture
-// delivers a plain 640x480 mid-grey JPEG frame. Events come on background threads.
+// delivers a plain 640x480 mid-grey JPEG frame. Events come on background threads. When
+// NIKON_CAMERA_OUT_OF_FOCUS is set, the camera never reports that it has focused.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -93,11 +94,13 @@ namespace Nikon
         }
 
         /// <summary>
-        /// What was set, 0u when nothing; the focus result reads 16 (focused) while live view is on.
+        /// What was set, 0u when nothing; the focus result reads 16 (focused) while live view is on,
+        /// unless the camera is out of focus.
         /// </summary>
         public object Get(eNkMAIDCapability cap)
         {
-            if (cap == eNkMAIDCapability.kNkMAIDCapability_Focusresult && LiveViewEnabled)
+            if (cap == eNkMAIDCapability.kNkMAIDCapability_Focusresult && LiveViewEnabled
+                && Environment.GetEnvironmentVariable("NIKON_CAMERA_OUT_OF_FOCUS") == null)
             {
                 return 16u;
             }

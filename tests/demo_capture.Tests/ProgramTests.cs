@@ -151,6 +151,17 @@ namespace demo_capture.Tests
         }
 
         [Fact]
+        public void Focus_GivesUpWhenTheCameraCannotFocus()
+        {
+            using (RunningProgram program = new RunningProgram(outOfFocus: true))
+            {
+                program.Send("focus");
+                program.Send("typename:test");
+                program.WaitFor("typenameok");
+            }
+        }
+
+        [Fact]
         public void Restart_FindsTheCameraAgain()
         {
             using (RunningProgram program = new RunningProgram())
@@ -235,7 +246,8 @@ namespace demo_capture.Tests
 
     /// <summary>
     /// The program started as the README starts it, from a fresh copy of its build output, with a
-    /// book folder and its thumbnail folder beside it; ready once it prints "begin capture".
+    /// book folder and its thumbnail folder beside it; ready once it prints "begin capture". The
+    /// camera can be one that never focuses.
     /// </summary>
     class RunningProgram : IDisposable
     {
@@ -245,7 +257,7 @@ namespace demo_capture.Tests
         public readonly string BookDir;
         public readonly Process Process;
 
-        public RunningProgram()
+        public RunningProgram(bool outOfFocus = false)
         {
             string testDir = AppDomain.CurrentDomain.BaseDirectory;
             string output = Path.GetFullPath(Path.Combine(testDir, "../../../../../src/bin",
@@ -269,6 +281,7 @@ namespace demo_capture.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (outOfFocus) start.EnvironmentVariables["NIKON_CAMERA_OUT_OF_FOCUS"] = "1";
             Process = Process.Start(start);
             Process.OutputDataReceived += (sender, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
             Process.BeginOutputReadLine();
