@@ -440,7 +440,7 @@ namespace demo_capture
                         }
                     }
 
-                    else if (txt.IndexOf("aa") >= 0)
+                    else if (txt.Trim() == "aa")
                     {
                         txt = "d:/temp/a.jpg";
                         

@@ -26,6 +26,11 @@ namespace demo_capture.Tests
                 program.WaitFor("fileok");
                 Assert.Equal(new Size(640, 480), SizeOf(page));
                 Assert.Equal(new Size(640 / 30, 480 / 30), SizeOf(program.BookDir + "_nail/001.jpg"));
+
+                // a page whose name holds "aa" is a page like any other
+                program.Send(program.BookDir + "/aa02.jpg");
+                program.WaitFor("fileok", 2);
+                Assert.True(File.Exists(program.BookDir + "/aa02.jpg"));
             }
         }
 
