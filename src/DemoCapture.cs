@@ -607,6 +607,7 @@ namespace demo_capture
             string virtualFn = Application.StartupPath + "/virtual.jpg";
             if (DllFile.DllFile.checkFileExists(virtualFn))
             {
+                img.Dispose();
                 img = (Bitmap)Image.FromFile(virtualFn);
             }
 
@@ -694,7 +695,9 @@ namespace demo_capture
                             // bookRect is relative to the cropped image lbmp, which is why the
                             // reuse branch adds the cutPos origin. For example, cutPos at (100,50)
                             // and bookRect at (20,10) gives a crop at (120,60) in the full image.
-                            lbmp = DllImageUtil.ImageUtil.copyImage(lbmp, bookRect);
+                            Bitmap cutImg = lbmp;
+                            lbmp = DllImageUtil.ImageUtil.copyImage(cutImg, bookRect);
+                            cutImg.Dispose();
                         }
                         else
                         {
@@ -775,6 +778,9 @@ namespace demo_capture
                 System.Console.WriteLine("fileok");
                 System.Console.WriteLine("sunlight:" + sunlightPosition);
 
+                if (lbmp != null)
+                    lbmp.Dispose();
+                sbmp.Dispose();
             }
             else
             {
@@ -796,12 +802,15 @@ namespace demo_capture
                     200
                     );
 
-                    bitmap1 = DllImageUtil.ImageUtil.copyImage(bitmap1, r4);
+                    Bitmap whole1 = bitmap1;
+                    bitmap1 = DllImageUtil.ImageUtil.copyImage(whole1, r4);
+                    whole1.Dispose();
 
                     DllImageUtil.ImageUtil.zipBitmap(bitmap1, fileName2, 70);
                     Bitmap nail1 = genThumb(bitmap1);
                     string nailFn1 = genThumbNailFileName(fileName2);
                     DllImageUtil.ImageUtil.zipBitmap(nail1, nailFn1, 70);
+                    nail1.Dispose();
 
                 }
                 else
@@ -810,8 +819,9 @@ namespace demo_capture
                     Bitmap nail1 = genThumb(bitmap1);
                     string nailFn1 = genThumbNailFileName(fileName2);
                     DllImageUtil.ImageUtil.zipBitmap(nail1, nailFn1, 70);
+                    nail1.Dispose();
                 }
-
+                bitmap1.Dispose();
 
 
                 Bitmap bitmap2 = DllImageUtil.ImageUtil.copyImage(img, r2);
@@ -827,12 +837,15 @@ namespace demo_capture
                     200
                     );
 
-                    bitmap2 = DllImageUtil.ImageUtil.copyImage(bitmap2, r5);
+                    Bitmap whole2 = bitmap2;
+                    bitmap2 = DllImageUtil.ImageUtil.copyImage(whole2, r5);
+                    whole2.Dispose();
                     DllImageUtil.ImageUtil.zipBitmap(bitmap2, fileName3, 70);
 
                     Bitmap nail2 = genThumb(bitmap2);
                     string nailFn2 = genThumbNailFileName(fileName3);
                     DllImageUtil.ImageUtil.zipBitmap(nail2, nailFn2, 70);
+                    nail2.Dispose();
                 }
                 else
                 {
@@ -841,7 +854,9 @@ namespace demo_capture
                     Bitmap nail2 = genThumb(bitmap2);
                     string nailFn2 = genThumbNailFileName(fileName3);
                     DllImageUtil.ImageUtil.zipBitmap(nail2, nailFn2, 70);
+                    nail2.Dispose();
                 }
+                bitmap2.Dispose();
 
                 System.Console.WriteLine(" save file ok,fileName:" + saveFileName);
 
@@ -857,6 +872,8 @@ namespace demo_capture
                 splitFile = false;
                 #endregion
             }
+            img.Dispose();
+            imag.Dispose();
         }
 
         void _device_CaptureComplete(NikonDevice sender, int data)

@@ -9,11 +9,13 @@ namespace DllImageUtil
     /// </summary>
     public static class ImageUtil
     {
+        /// <summary>
+        /// Turns the bitmap in place and returns it, so that no copy is left undisposed.
+        /// </summary>
         public static Bitmap KiRotate(Bitmap bmp, RotateFlipType type)
         {
-            Bitmap ret = new Bitmap(bmp);
-            ret.RotateFlip(type);
-            return ret;
+            bmp.RotateFlip(type);
+            return bmp;
         }
 
         public static void zipBitmap(Bitmap bmp, string fileName, long quality)

@@ -300,6 +300,7 @@ namespace demo_capture
                             // Writes the rotated bitmap back over the original path with quality
                             // argument 70.
                             DllImageUtil.ImageUtil.zipBitmap(bitmap, path1, 70L);
+                            bitmap.Dispose();
                         }
 
                         {
@@ -316,6 +317,7 @@ namespace demo_capture
                                 bitmap = (Bitmap)DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate270FlipNone);
                             }
                             DllImageUtil.ImageUtil.zipBitmap(bitmap, path2, 70L);
+                            bitmap.Dispose();
                         }
 
                         Console.WriteLine("changeImgDirectionOk");
