@@ -50,13 +50,13 @@ namespace demo_capture
             {
                 try
                 {
-                    _wbmode = value;
                     if (_device != null)
                     {
                         NikonEnum wb = _device.GetEnum(eNkMAIDCapability.kNkMAIDCapability_WB);
-                        wb.Index = _wbmode;
+                        wb.Index = value;
                         _device.Set(eNkMAIDCapability.kNkMAIDCapability_WB, wb);
                     }
+                    _wbmode = value;
                 }
                 catch (Exception ex) { Console.WriteLine(ex.Message + ex.StackTrace); }
             }
@@ -217,7 +217,8 @@ namespace demo_capture
 
                 #region manager
                 // Earlier managers are shut down before new ones are created, so that calling Init
-                // again to restart does not leave duplicate drivers holding the camera.
+                // again to restart does not leave duplicate drivers holding the camera. The earlier
+                // device is dropped too, so that the next DeviceAdded is kept and ends the wait.
                 try
                 {
                     if (manager != null)
@@ -245,6 +246,7 @@ namespace demo_capture
                 }
                 catch {}
 
+                _device = null;
                 manager = new NikonManager("Type0006.md3");
                 manager.DeviceAdded +=new DeviceAddedDelegate(manager_DeviceAdded_0006);
 
@@ -592,6 +594,7 @@ namespace demo_capture
             string fileName1 = saveFileName;
             string fileName2 = saveFileName1;
             string fileName3 = saveFileName2;
+            string fileName1_nail = saveFileName_nail;
 
             #region prepare raw bitmap data
             System.Console.WriteLine("_device_ImageReady " + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
@@ -736,7 +739,7 @@ namespace demo_capture
                     System.Console.WriteLine("begin gen thumb:" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
                     sbmp = genThumb(lbmp);
                     System.Console.WriteLine("after gen thumb:" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
-                    sbmp.Save(saveFileName_nail);
+                    sbmp.Save(fileName1_nail);
                     System.Console.WriteLine("after save thumb:" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
 
                     System.Console.WriteLine("nailok");
@@ -752,7 +755,7 @@ namespace demo_capture
                     DllImageUtil.ImageUtil.zipBitmap(img, fileName1, cutCompressLevel); System.Console.WriteLine("begin gen thumb:" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
                     sbmp = genThumb(img);
                     System.Console.WriteLine("after gen thumb:" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
-                    sbmp.Save(saveFileName_nail);
+                    sbmp.Save(fileName1_nail);
                     System.Console.WriteLine("after save thumb:" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
 
                     System.Console.WriteLine("nailok");

@@ -200,7 +200,7 @@ namespace demo_capture
                 {
                     // A restart requested by the capture object runs before the next command is
                     // read.
-                    if (demo.needRestart)
+                    if (demo != null && demo.needRestart)
                     {
                         restart();
                     }
@@ -227,6 +227,12 @@ namespace demo_capture
                     else
                     {
                         txt = text_from_file;
+                    }
+                    // Standard input is closed: wait, then look at input.txt again.
+                    if (txt == null)
+                    {
+                        Thread.Sleep(1000);
+                        continue;
                     }
                     Console.WriteLine("accept info time :" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
                     Console.WriteLine("accept info 2022-10-1 :" + txt);
