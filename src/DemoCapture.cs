@@ -27,7 +27,7 @@ namespace demo_capture
         string saveFileName_nail;
         string saveFileName1;
         string saveFileName2;
-        public int thumdailStep = 30;
+        public int thumbDetailStep = 30;
         bool splitFile = false;
         public bool autoCut = false;
         public bool needRestart = false;
@@ -149,24 +149,24 @@ namespace demo_capture
             {
                 try
                 {
-                    thumdailStep = 30;
+                    thumbDetailStep = 30;
                     string thumbValueFn = Application.StartupPath + "/thumbDetailStep.ini";
                     string thumbValueCount = DllFile.DllFile.loadText(thumbValueFn);
                     // If the file is missing or does not parse, the step stays at 30. The step is
                     // the thumbnail reduction factor passed to changeImageSize_fast.
-                    thumdailStep = Convert.ToInt32(thumbValueCount);
+                    thumbDetailStep = Convert.ToInt32(thumbValueCount);
                 }
                 catch
                 {
-                    thumdailStep = 30;
+                    thumbDetailStep = 30;
                 }
 
                 try
                 {
                     backColorDistance = 200;
-                    string thumbValueFn = Application.StartupPath + "/backColorDistance.ini";
-                    string thumbValueCount = DllFile.DllFile.loadText(thumbValueFn);
-                    backColorDistance = Convert.ToInt32(thumbValueCount);
+                    string backColorDistanceFn = Application.StartupPath + "/backColorDistance.ini";
+                    string backColorDistanceTxt = DllFile.DllFile.loadText(backColorDistanceFn);
+                    backColorDistance = Convert.ToInt32(backColorDistanceTxt);
                 }
                 catch
                 {
@@ -363,7 +363,7 @@ namespace demo_capture
         }
 
 
-        public void caputre(string fileName)
+        public void capture(string fileName)
         {
             try
             {
@@ -410,7 +410,7 @@ namespace demo_capture
                     needRestart = true;
                 }
 
-                // Split mode is cleared here, so every call to caputre works as a single-page
+                // Split mode is cleared here, so every call to capture works as a single-page
                 // capture even if an earlier split capture left the flag set.
                 splitFile = false;
             }
@@ -473,7 +473,7 @@ namespace demo_capture
         /// Captures one shot and saves the two page areas r1 and r2 to fn1 and fn2. The rectangles
         /// are in the coordinates of the image after it has been rotated.
         /// </summary>
-        public void caputreAndSplit(string fn1, string fn2, Rectangle r1, Rectangle r2)
+        public void captureAndSplit(string fn1, string fn2, Rectangle r1, Rectangle r2)
         {
 
             this.saveFileName1 = fn1;
@@ -486,7 +486,7 @@ namespace demo_capture
 
             System.Console.WriteLine("begin capture picture"+System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
 
-            // Unlike caputre, this method does not wait for the image. nailok is set right away,
+            // Unlike capture, this method does not wait for the image. nailok is set right away,
             // so the caller can continue while the handler is still processing the split.
             _device.Capture();
             nailok = true;
@@ -564,10 +564,10 @@ namespace demo_capture
         /// with a step of 30, (300,600,3000,2400) becomes (10,20,100,80), and any remainder is
         /// dropped.
         /// </summary>
-        Rectangle changeRectSize(Rectangle rect,int thumdailStep)
+        Rectangle changeRectSize(Rectangle rect,int thumbDetailStep)
         {
-            rect = new Rectangle(rect.Left / thumdailStep, rect.Top / thumdailStep,
-              rect.Width / thumdailStep, rect.Height / thumdailStep);
+            rect = new Rectangle(rect.Left / thumbDetailStep, rect.Top / thumbDetailStep,
+              rect.Width / thumbDetailStep, rect.Height / thumbDetailStep);
             return rect;
         }
 
@@ -575,7 +575,7 @@ namespace demo_capture
         {
             System.Console.WriteLine("before gen thumbnail" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
 
-            Bitmap ret = DllImageUtil.ImageUtil.changeImageSize_fast(bmp, thumdailStep);
+            Bitmap ret = DllImageUtil.ImageUtil.changeImageSize_fast(bmp, thumbDetailStep);
             System.Console.WriteLine("after gen thumbnail" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
             return ret;
         }
@@ -602,8 +602,8 @@ namespace demo_capture
             System.Console.WriteLine("begin save file:" + saveFileName);
 
             System.Console.WriteLine("bein stream to btimap" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
-            System.IO.Stream imag = new System.IO.MemoryStream(image.Buffer);
-            System.Drawing.Bitmap img = (Bitmap)Image.FromStream(imag);
+            System.IO.Stream imageStream = new System.IO.MemoryStream(image.Buffer);
+            System.Drawing.Bitmap img = (Bitmap)Image.FromStream(imageStream);
 
             // If virtual.jpg exists next to the executable, it replaces the camera image. This
             // allows processing to be run without real captures.
@@ -744,7 +744,7 @@ namespace demo_capture
 
                     System.Console.WriteLine("nailok");
 
-                    // Signals the waiting caputre call once both the image and the thumbnail have
+                    // Signals the waiting capture call once both the image and the thumbnail have
                     // been saved.
                     nailok = true;
                 }
@@ -797,7 +797,7 @@ namespace demo_capture
                 if (autoCut)
                 {
 
-                    Rectangle r4 = DllNikonImageUtil.ImageUtil.getBookRange(
+                    Rectangle bookRange1 = DllNikonImageUtil.ImageUtil.getBookRange(
                         bitmap1,
                         false,
                         10,
@@ -806,7 +806,7 @@ namespace demo_capture
                     );
 
                     Bitmap whole1 = bitmap1;
-                    bitmap1 = DllImageUtil.ImageUtil.copyImage(whole1, r4);
+                    bitmap1 = DllImageUtil.ImageUtil.copyImage(whole1, bookRange1);
                     whole1.Dispose();
 
                     DllImageUtil.ImageUtil.zipBitmap(bitmap1, fileName2, 70);
@@ -832,7 +832,7 @@ namespace demo_capture
                 if (autoCut)
                 {
 
-                    Rectangle r5 = DllNikonImageUtil.ImageUtil.getBookRange(
+                    Rectangle bookRange2 = DllNikonImageUtil.ImageUtil.getBookRange(
                         bitmap2,
                          false,
                         10,
@@ -841,7 +841,7 @@ namespace demo_capture
                     );
 
                     Bitmap whole2 = bitmap2;
-                    bitmap2 = DllImageUtil.ImageUtil.copyImage(whole2, r5);
+                    bitmap2 = DllImageUtil.ImageUtil.copyImage(whole2, bookRange2);
                     whole2.Dispose();
                     DllImageUtil.ImageUtil.zipBitmap(bitmap2, fileName3, 70);
 
@@ -876,7 +876,7 @@ namespace demo_capture
                 #endregion
             }
             img.Dispose();
-            imag.Dispose();
+            imageStream.Dispose();
         }
 
         void _device_CaptureComplete(NikonDevice sender, int data)

@@ -440,7 +440,7 @@ namespace demo_capture
                             string path2Rect = v[4];
                             Rectangle rect2 = strToRect(path2Rect);
 
-                            demo.caputreAndSplit(path1, path2, rect1, rect2);
+                            demo.captureAndSplit(path1, path2, rect1, rect2);
                         }
                         else
                         {
@@ -452,12 +452,12 @@ namespace demo_capture
                     {
                         txt = "d:/temp/a.jpg";
                         
-                        demo.caputre(txt);
+                        demo.capture(txt);
                     }
                     else
                     {
                         if (demo.nailok)
-                            demo.caputre(txt);
+                            demo.capture(txt);
                         else
                             Console.WriteLine("busy");
                     }
