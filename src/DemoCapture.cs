@@ -276,7 +276,7 @@ namespace demo_capture
                 // Setting DeleteAfterDownload to 1 tells the camera not to keep a copy of each
                 // shot after it has been downloaded.
                 _device.Set(eNkMAIDCapability.kNkMAIDCapability_DeleteAfterDownload,
-                    (UInt32)1
+                    1u
                 );
 
                 NikonEnum focusmethod = _device.GetEnum(eNkMAIDCapability.kNkMAIDCapability_FocusArea);
@@ -288,7 +288,7 @@ namespace demo_capture
                 if (typeFn.IndexOf("0014") >= 0 || (typeFn.IndexOf("0006")>=0))
                 {
                     _device.Set(eNkMAIDCapability.kNkMAIDCapability_StepValue,
-                    (UInt32)0
+                    0u
                 );
                 }
 
@@ -308,8 +308,7 @@ namespace demo_capture
 
         private string genThumbNailFileName_bak(string fileName)
         {
-            string r2=fileName.Substring(0, fileName.Length - 4) + "_nail.jpg";
-            return r2;
+            return fileName.Substring(0, fileName.Length - 4) + "_nail.jpg";
         }
 
         /// <summary>
@@ -323,8 +322,7 @@ namespace demo_capture
             r1 = r1.Substring(0, r1.Length - 1);
             r1 += "_nail/";
             string singleName = DllPeonyString.getSingleName(fileName);
-            string r2 = r1 + singleName;
-            return r2;
+            return r1 + singleName;
         }
 
         /// <summary>
@@ -439,7 +437,7 @@ namespace demo_capture
                     // DeleteAfterDownload is written again before asking for a restart, because
                     // the same setting is applied once in Init.
                     _device.Set(eNkMAIDCapability.kNkMAIDCapability_DeleteAfterDownload,
-                        (UInt32)1
+                        1u
                     );
                     needRestart = true;
                     return;
@@ -541,8 +539,6 @@ namespace demo_capture
             System.Console.WriteLine("_device_ImageReady" + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"));
             System.Console.WriteLine(saveFileName);
             System.Console.WriteLine("begin save file:" + saveFileName);
-            string dirTemp = Application.StartupPath + "/temp/" + Guid.NewGuid() + ".tif";
-
             string dir = Application.StartupPath + "/temp/";
             DllFile.DllFile.mkDir(dir);
             using (FileStream f2 = new FileStream(saveFileName, FileMode.Create, FileAccess.Write))

@@ -32,8 +32,7 @@ namespace demo_capture
             Console.WriteLine("begin check update");
 
             // Updates are checked before anything else, with the update marked mandatory.
-            String downloadPath = System.Windows.Forms.Application.StartupPath + "/temp/";
-            AutoUpdater.DownloadPath = downloadPath;
+            AutoUpdater.DownloadPath = System.Windows.Forms.Application.StartupPath + "/temp/";
 
 
             AutoUpdater.Mandatory = true;
@@ -238,11 +237,10 @@ namespace demo_capture
                     Console.WriteLine("accept info 2022-10-1 :" + txt);
 
 
-                    DateTime endTime = DateTime.Now;
                     // Auto focus runs only when more than 100 seconds have passed since the last
                     // one, e.g. 300 > 100 on the first command. "typename" commands never start it
                     // and never reset the timer.
-                    double totalSeconds = endTime.Subtract(lastFocusTime).TotalSeconds;
+                    double totalSeconds = DateTime.Now.Subtract(lastFocusTime).TotalSeconds;
                     if (totalSeconds > 100)
                     {
                         if (txt.IndexOf("typename") < 0)
@@ -294,14 +292,14 @@ namespace demo_capture
                             // Image.FromFile keeps its file open, and the result is written back
                             // over path1.
                             DllFile.DllFile.CopyFile(path1, file);
-                            System.Drawing.Bitmap bitmap = ((Bitmap)Image.FromFile(file));
+                            System.Drawing.Bitmap bitmap = (Bitmap)Image.FromFile(file);
                             if (dir == "90")
                             {
-                                bitmap = (Bitmap)DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate90FlipNone);
+                                bitmap = DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate90FlipNone);
                             }
                             else if (dir == "-90")
                             {
-                                bitmap = (Bitmap)DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate270FlipNone);
+                                bitmap = DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate270FlipNone);
                             }
                             // Writes the rotated bitmap back over the original path with quality
                             // argument 70.
@@ -313,14 +311,14 @@ namespace demo_capture
                             //1创建origin图片的副本，
                             string file = System.Windows.Forms.Application.StartupPath + "/temp/" + System.Guid.NewGuid() + ".jpg";
                             DllFile.DllFile.CopyFile(path2, file);
-                            System.Drawing.Bitmap bitmap = ((Bitmap)Image.FromFile(file));
+                            System.Drawing.Bitmap bitmap = (Bitmap)Image.FromFile(file);
                             if (dir == "90")
                             {
-                                bitmap = (Bitmap)DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate90FlipNone);
+                                bitmap = DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate90FlipNone);
                             }
                             else if (dir == "-90")
                             {
-                                bitmap = (Bitmap)DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate270FlipNone);
+                                bitmap = DllImageUtil.ImageUtil.KiRotate(bitmap, RotateFlipType.Rotate270FlipNone);
                             }
                             DllImageUtil.ImageUtil.zipBitmap(bitmap, path2, 70L);
                             bitmap.Dispose();
@@ -486,8 +484,7 @@ namespace demo_capture
 
             int h =  DemoCapture.ToMyInt32(v1[3]);
 
-            Rectangle rect1 = new Rectangle(x, y, w, h);
-            return rect1;
+            return new Rectangle(x, y, w, h);
         }
 
         public static void CopyFile(string src, string obj)
